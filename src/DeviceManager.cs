@@ -29,6 +29,7 @@ namespace AccessTrackControlManager
 																						, AccessLogic.Parameters.oidMovimentsTypeAccessGranted, idDevice, string.Empty, false
 																						, Moviments.GetMovInfoString(Moviments.MovInfoString.VisitorNotIdentify), accessDoor
 																						, accessDoor.DoorMovimentType, cardNumber, doorID);
+				objVisitor.VisitorMovs.AddMoveDB(false);
 				_acTrack.AccessLogger.Warn("HasVisitorsAccess : Visitors nr " + enrollNumber + " is not identify: idDev " + idDevice + ", idDoor : " + accessDoor.IdDoor);
 				return;
 			}
@@ -99,6 +100,7 @@ namespace AccessTrackControlManager
 																						, AccessLogic.Parameters.oidMovimentsTypeAccessGranted, idDevice, string.Empty, false
 																						, Moviments.GetMovInfoString(Moviments.MovInfoString.EmployeeNotFound)
 																						, accessDoor, accessDoor.DoorMovimentType, doorID, false, true, eventType, workCode);
+				objEmp.EmpMoviments.AddMoveDB();
 				_acTrack.AccessLogger.Warn("HasEmployeeAccess : Employee nr " + enrollNumber +
 																" is not identify :" + idDevice + ", idDoor : " + accessDoor.IdDoor);
 				return;
@@ -337,6 +339,10 @@ namespace AccessTrackControlManager
 						{
 							pass_list.Add(idTimezone);
 						}
+						//The device takes the time zone's number
+						AccessLogic.AccessEntities.AccessTimeZone timeZone = new AccessLogic.AccessEntities.AccessTimeZone();
+						timeZone.LoadAccessTimeZone((string)pass_list[0]);
+						pass_list[0] = timeZone.NumberTimeZones;
 						
 						if (device.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.TIMEMATE20 || 
 							device.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.TIMEMATE21 ||

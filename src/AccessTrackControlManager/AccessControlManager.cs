@@ -93,6 +93,7 @@ namespace AccessTrackControlManager
             _tcpManager.StopTCPServer();
             _tcpManager = new TCP_MessagesManager(_tcpPort, this);
             _tcpManager.DeviceManager = _deviceManager;
+            _deviceManager.TCP_Manager = _tcpManager;
         }
 
         public void ReconnectDevices()

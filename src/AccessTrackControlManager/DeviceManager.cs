@@ -1,6 +1,8 @@
 #region
 
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using DeviceConnections;
 using AccessLogic;
@@ -13,7 +15,119 @@ namespace AccessTrackControlManager
 {
     public partial class DeviceManager
     {
+        #region Var
+
+        //Terminais: key idDevice, value DeviceConnection
+        Hashtable _deviceList;
+        AccessLogic.AccessTrack _acTrack;
+
+        //O gestor que regista as picagens dos terminais: o último criado
+        static DeviceManager _punchesManager;
+
+        public Hashtable DeviceList
+        {
+            get { return _deviceList; }
+        }
+
+        public TCP_MessagesManager TCP_Manager { get; set; }
+
+        #endregion
+
+        #region Constructors
+
+        public DeviceManager(AccessLogic.AccessTrack acTrack)
+        {
+            _acTrack = acTrack;
+            _deviceList = _acTrack.Devs.AllDevices;
+            _punchesManager = this;
+
+            foreach (DeviceConnection device in _deviceList.Values)
+            {
+                device.OnAttTransaction -= device_OnAttTransaction;
+                device.OnAttTransaction += device_OnAttTransaction;
+                if (device.Enable)
+                {
+                    ConnectDevice(device.IdDevice);
+                    device.StartRealTimeReads();
+                }
+            }
+        }
+
+        #endregion
+
         #region Public Methods
+
+        public bool SetUserDevice(string deviceID, int enrollNumber, bool hasPassword, bool hasCard, bool hasFingerPrint, bool hasFace, bool hasAccess, int previlege, int doorsInBio)
+        {
+            if (!_deviceList.ContainsKey(deviceID))
+                return false;
+
+            DeviceConnection device = (DeviceConnection)_deviceList[deviceID];
+            if (!device.Connected)
+            {
+                device.ConnectEthernet();
+            }
+            if (!device.Connected)
+            {
+                _acTrack.AccessLogger.Debug("Device is not connected: " + device.Name);
+                return false;
+            }
+
+            Employees employees = new Employees();
+            DataTable dtEmployee = employees.GetEmployeeFromNumber(enrollNumber, false);
+            if (dtEmployee == null || dtEmployee.Rows.Count == 0)
+                return false;
+            string idEmployee = dtEmployee.Rows[0]["idEmployees"].ToString();
+            string password = hasPassword ? dtEmployee.Rows[0]["password"].ToString() : "";
+
+            string cardNumber = "";
+            DataTable dtCard = new Cards().GetEmployeeRFID_Card(idEmployee);
+            if (hasCard && dtCard != null && dtCard.Rows.Count > 0 && HasEmployeeActiveCard(dtCard))
+            {
+                cardNumber = dtCard.Rows[0]["number"].ToString();
+            }
+
+            _acTrack.AccessLogger.Debug("send employee: " + enrollNumber);
+            bool result = device.SetUserInfo(enrollNumber, dtEmployee.Rows[0]["name"].ToString(), password, previlege, hasAccess, cardNumber, hasAccess, "");
+
+            if (result && hasFingerPrint)
+            {
+                FingerPrints fingerPrints = new FingerPrints();
+                DataTable dtFingers = fingerPrints.GetEmployeeFingerPrint(idEmployee) ?? new DataTable();
+                foreach (FingerPrints fingerData in fingerPrints.GetFilteredFingerPrintsList(dtFingers, device.DeviceType, idEmployee))
+                {
+                    device.SetEnrollData(enrollNumber, fingerData.Index, 0, fingerData.TemplateStr, Convert.ToInt32(fingerData.Password));
+                }
+            }
+            device.RefreshData();
+
+            Devices devices = new Devices();
+            if (!devices.IsUserAlreadyInDevice(device.IdDevice, idEmployee))
+                devices.AddUserToDevice(idEmployee, device.IdDevice);
+
+            if (result)
+            {
+                ScheduleToInBio(device, idEmployee, enrollNumber, doorsInBio);
+            }
+            return result;
+        }
+
+        public bool HasEmployeeActiveCard(DataTable dtCard)
+        {
+            return Convert.ToBoolean(dtCard.Rows[0]["active"]);
+        }
+
+        //Os templates das digitais, cada um num espaço de templateLength bytes
+        public byte[] FingerprintsToBytes(ArrayList fingers, int templateLength)
+        {
+            byte[] bytes = new byte[fingers.Count * templateLength];
+            for (int i = 0; i < fingers.Count; i++)
+            {
+                byte[] template = ((FingerPrints)fingers[i]).TemplateBytes;
+                Array.Copy(template, 0, bytes, i * templateLength, Math.Min(template.Length, templateLength));
+            }
+            return bytes;
+        }
 
         public DataTable GetMovimentsOffLineDevice(string deviceID)
         {
@@ -597,6 +711,40 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
         #endregion Public Methods
 
         #region Private Methods
+
+        //Envia a mensagem a todos os clientes TCP
+        void broadcastTCPMessage(List<byte> message)
+        {
+            if (TCP_Manager != null)
+            {
+                TCP_Manager.BroadcastMessage(message);
+            }
+        }
+
+        //Picagem em tempo real de um terminal: regista o movimento do visitante ou do funcionário
+        static void device_OnAttTransaction(DeviceConnection device, int enrollNumber, DateTime date, int verifyMethod, int doorNumber, int eventType, string workCode, string cardNumber)
+        {
+            DeviceManager manager = _punchesManager;
+            try
+            {
+                Doors door = new Doors();
+                door.LoadDoor(device.IdDevice, doorNumber);
+
+                Visitors visitors = new Visitors();
+                if (visitors.IsVisitor(enrollNumber))
+                {
+                    manager.RegisterVisitorMoviment(visitors, date, enrollNumber, device.IdDevice, door, verifyMethod, cardNumber, doorNumber);
+                }
+                else
+                {
+                    manager.RegisterEmployeeMoviment(new Employees(), enrollNumber, date, device.IdDevice, door, verifyMethod, doorNumber, eventType, workCode);
+                }
+            }
+            catch (Exception ex)
+            {
+                manager._acTrack.AccessLogger.Error("Error registering the punch of " + enrollNumber + " in device " + device.IdDevice, ex);
+            }
+        }
 
         private static string EscapeSqlValue(object value)
         {

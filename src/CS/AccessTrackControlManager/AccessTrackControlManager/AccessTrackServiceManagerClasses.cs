@@ -2,8 +2,6 @@ using System.Collections;
 using System.Windows.Forms;
 using System.IO;
 using System.Timers;
-using VCmaxLIB;
-using VirdiServer;
 using AccessLogic;
 using log4net;
 using System.Runtime.Serialization.Formatters.Binary;
