@@ -81,10 +81,11 @@ namespace AccessTrackControlManager
             string password = hasPassword ? dtEmployee.Rows[0]["password"].ToString() : "";
 
             string cardNumber = "";
-            DataTable dtCard = new Cards().GetEmployeeRFID_Card(idEmployee);
-            if (hasCard && dtCard != null && dtCard.Rows.Count > 0 && HasEmployeeActiveCard(dtCard))
+            if (hasCard)
             {
-                cardNumber = dtCard.Rows[0]["number"].ToString();
+                DataTable dtCard = new Cards().GetEmployeeRFID_Card(idEmployee);
+                if (dtCard != null && dtCard.Rows.Count > 0 && HasEmployeeActiveCard(dtCard))
+                    cardNumber = dtCard.Rows[0]["number"].ToString();
             }
 
             _acTrack.AccessLogger.Debug("send employee: " + enrollNumber);

@@ -406,10 +406,16 @@ namespace AccessLogic.AccessEntities
         // idDevices is SQL text as the caller builds it: 'a', 'b'
         public DataTable GetEmployeesLastMoviment(string idDevices)
         {
-            return AccessDB.Query(@"SELECT e.number FROM Employees e
-                JOIN EmployeeMoviments m ON m.rowid = (SELECT l.rowid FROM EmployeeMoviments l
-                    WHERE l.idEmployees = e.idEmployees AND l.movType = @p0 ORDER BY l.date DESC, l.rowid DESC LIMIT 1)
-                WHERE m.idDevices IN (" + idDevices + ") AND IFNULL(m.doorMovimentType, '') <> @p1",
+            return LastMovimentNumbers("Employees", "idEmployees", "EmployeeMoviments", idDevices);
+        }
+
+        // [number] of the people (employees or visitors) whose last granted moviment was at one of the devices and not an exit
+        internal static DataTable LastMovimentNumbers(string people, string idColumn, string moviments, string idDevices)
+        {
+            return AccessDB.Query(string.Format(@"SELECT p.number FROM {0} p
+                JOIN {2} m ON m.rowid = (SELECT l.rowid FROM {2} l
+                    WHERE l.{1} = p.{1} AND l.movType = @p0 ORDER BY l.date DESC, l.rowid DESC LIMIT 1)
+                WHERE m.idDevices IN ({3}) AND IFNULL(m.doorMovimentType, '') <> @p1", people, idColumn, moviments, idDevices),
                 Parameters.oidMovimentsTypeAccessGranted, Parameters.oidMovimentsDirectionExit);
         }
 
@@ -478,11 +484,7 @@ namespace AccessLogic.AccessEntities
         // idDevices is SQL text as the caller builds it: 'a', 'b'
         public DataTable GetVisitorsLastMoviment(string idDevices)
         {
-            return AccessDB.Query(@"SELECT v.number FROM Visitors v
-                JOIN VisitorMoviments m ON m.rowid = (SELECT l.rowid FROM VisitorMoviments l
-                    WHERE l.idVisitors = v.idVisitors AND l.movType = @p0 ORDER BY l.date DESC, l.rowid DESC LIMIT 1)
-                WHERE m.idDevices IN (" + idDevices + ") AND IFNULL(m.doorMovimentType, '') <> @p1",
-                Parameters.oidMovimentsTypeAccessGranted, Parameters.oidMovimentsDirectionExit);
+            return EmployeeMoviments.LastMovimentNumbers("Visitors", "idVisitors", "VisitorMoviments", idDevices);
         }
 
         #endregion
