@@ -78,6 +78,7 @@ namespace Tests
                 Assert.StartsWith("ERROR", client.Ask("Nothing;1"));
                 Assert.StartsWith("ERROR", client.Ask("DeleteUsers;inbio"));
                 Assert.StartsWith("ERROR", client.Ask("DeleteUsers;inbio;one"));
+                Assert.StartsWith("ERROR SetSchedule: ", client.Ask("SetSchedule;nosuch;tz1"));
                 Assert.Equal("True", client.Ask("IsDeviceConnected;inbio"));
             }
         }

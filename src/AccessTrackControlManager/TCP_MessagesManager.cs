@@ -209,13 +209,13 @@ namespace AccessTrackControlManager
                     default: return "ERROR unknown request " + a[0];
                 }
             }
-            catch (IndexOutOfRangeException)
+            catch (IndexOutOfRangeException ex) when (ex.TargetSite.Name == nameof(ProcessRequest))
             {
                 return "ERROR missing arguments for " + a[0];
             }
-            catch (FormatException ex)
+            catch (Exception ex)
             {
-                return "ERROR bad argument for " + a[0] + ": " + ex.Message;
+                return "ERROR " + a[0] + ": " + ex.Message;
             }
         }
 
