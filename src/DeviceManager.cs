@@ -481,6 +481,8 @@ namespace AccessTrackControlManager
 							//Add the device's restriction timezone for this employee
 							timeZone.LoadAccessTimeZone(idTimeRestriction);
 							pass_list.Add(timeZone.NumberTimeZones);	
+							//Back to the employee's timezone for the next devices
+							timeZone.LoadAccessTimeZone(idTimezone);
 						}
 						else
 						{

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using AccessTrackControlManager;
@@ -166,14 +167,14 @@ INSERT INTO UsersToProcess (idUsersToProcess, card, code, activeOrDisable) VALUE
         [Fact]
         public void CheckAccessZoneCapacity_TakesOffThoseOutsideAtCapacityAndPutsThemBackBelow()
         {
-            Start($@"INSERT INTO AccessZones VALUES ('z1', 'Z1', 1, 1); INSERT INTO AccessZonesDevices VALUES ('z1', 'inbio');
+            Start($@"INSERT INTO AccessZones VALUES ('z1', 'Z1', 1, 1); INSERT INTO AccessZonesDevices VALUES ('z1', 'inbio'); UPDATE Employees SET number = 12 WHERE idEmployees = 'e1';
 INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovimentType) VALUES ('e1', '2026-01-01 10:00:00', '{Granted}', 'inbio', '');");
-            Device("inbio").SetUserAuthorize("1", "3", 15);
+            Device("inbio").SetUserAuthorize("12", "3", 15);
             Device("inbio").SetUserAuthorize("2", "3", 15);
 
             Ask("CheckAccessZoneCapacity");
             Assert.DoesNotContain("\n2,3,15", InbioTable("inbio", "userauthorize"));
-            Assert.Contains("\n1,3,15", InbioTable("inbio", "userauthorize"));
+            Assert.Contains("\n12,3,15", InbioTable("inbio", "userauthorize"));
             Assert.Equal(1, Count("DevicesInbioAuthorizations"));
 
             Exec($"INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovimentType) VALUES ('e1', '2026-01-01 12:00:00', '{Granted}', 'inbio', '{Exit}');");
@@ -261,6 +262,7 @@ INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovime
 
             Assert.Equal("True", Ask("DeleteUsers;inbio;1"));
             Assert.Equal("True", Ask("DeleteUsers;inbio;900"));
+            Assert.Equal("False", Ask("DeleteUsers;inbio;1"));
             Assert.Equal("", UsersOf("inbio"));
             Assert.Equal(0, Count("EmployeesDevices") + Count("VisitorsDevices"));
         }
@@ -331,6 +333,13 @@ INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovime
             Assert.Equal("inbio", Ask("SetUserSchedule;tz1;e1"));
             Assert.Contains("5551,3,", UsersOf("zk"));
             Assert.Contains("5551,3,", UsersOf("tm20"));
+
+            // the restriction of the device taken first is not given to the next one
+            string first = AcTrack.Devs.AllDevices.Keys.Cast<string>().First(k => k == "zk" || k == "tm20");
+            Exec($"INSERT INTO DeviceRestrictTimezones VALUES ('{first}', 'tz2');");
+            Ask("SetUserSchedule;tz1;e1");
+            Assert.Contains("5551,4,", UsersOf(first));
+            Assert.Contains("5551,3,", UsersOf(first == "zk" ? "tm20" : "zk"));
         }
 
         [Fact]
@@ -366,6 +375,20 @@ INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovime
             Assert.False(Device("inbio").PresentCard("T1"));
             Thread.Sleep(1500);
             Assert.True(Device("inbio").PresentCard("T1"));
+
+            Assert.False((bool)WithoutSettings(HoldsTheTagForTheDefaultStandBy, "tagReadingStandBy"));
+        }
+
+        static void HoldsTheTagForTheDefaultStandBy()
+        {
+            DeviceConnections.DeviceConnection device = new DeviceConnections.DeviceConnection { IdDevice = "tags", Ip = "localhost" };
+            device.ConnectEthernet();
+            ReadedTagsManager tags = new ReadedTagsManager(device, new AccessLogic.AccessTrack());
+            tags.StartManager();
+            device.PresentCard("T2");
+            tags.AddTagToRemove("T2");
+            Thread.Sleep(500);
+            AppDomain.CurrentDomain.SetData("result", device.PresentCard("T2"));
         }
 
         [Fact]
@@ -384,6 +407,13 @@ INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovime
             Assert.Contains("RelaysOn=4", Ask("ReadSystemInfo;inbio"));
             Thread.Sleep(1300);
             Assert.DoesNotContain("RelaysOn=4", Ask("ReadSystemInfo;inbio"));
+
+            WithoutSettings(BuildsWithTheDefaultTimes, "timeStopPlaying", "timeOutPlaying");
+        }
+
+        static void BuildsWithTheDefaultTimes()
+        {
+            new SirenePlayer(4, null, 30, "inbio", log4net.LogManager.GetLogger("tests"));
         }
 
         [Fact]

@@ -1,8 +1,10 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml.Linq;
 using AccessLogic;
 using AccessTrackControlManager;
 using DeviceConnections;
@@ -96,6 +98,25 @@ INSERT INTO DevicesSchedules VALUES ('inbio', '08:00', '18:00');
         protected static long Count(string tableAndWhere)
         {
             return Convert.ToInt64(Scalar("SELECT COUNT(*) FROM " + tableAndWhere));
+        }
+
+        // Runs the job in a new application domain whose configuration lacks these settings; answers the job's "result"
+        protected static object WithoutSettings(CrossAppDomainDelegate job, params string[] keys)
+        {
+            string config = Path.GetFullPath("without.config");
+            XDocument doc = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            doc.Descendants("add").Where(a => keys.Contains((string)a.Attribute("key"))).Remove();
+            doc.Save(config);
+            AppDomain domain = AppDomain.CreateDomain("without", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.DoCallBack(job);
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
     }
 

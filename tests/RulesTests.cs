@@ -43,7 +43,7 @@ namespace Tests
         public void SetSystemInfo_WithFewerThanEightValuesChangesNothing()
         {
             Start();
-            Assert.Equal("True", Ask("SetSystemInfo;inbio;true;false;false;5;porta;10;4370"));
+            Assert.Equal("False", Ask("SetSystemInfo;inbio;true;false;false;5;porta;10;4370"));
             Assert.DoesNotContain("DeviceName", Ask("ReadConfig;inbio"));
         }
 

@@ -100,6 +100,7 @@ namespace AccessTrackControlManager
         {
             _deviceManager.DisconnectAllDevices();
             _deviceManager = new DeviceManager(_acTrack);
+            _tcpManager.DeviceManager = _deviceManager;
             _deviceManager.TCP_Manager = _tcpManager;
         }
 

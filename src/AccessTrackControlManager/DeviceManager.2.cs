@@ -100,7 +100,7 @@ namespace AccessTrackControlManager
                  connect = device.RefreshData();
 
                 var devices1 = new Devices();
-                if (!devices1.IsVisitorAlreadyInDevice(device.IdDevice, idVisitor))
+                if (result && !devices1.IsVisitorAlreadyInDevice(device.IdDevice, idVisitor))
                     devices1.AddVisitorToDevice(idVisitor, device.IdDevice);
 
                     ArrayList fingers = fingerPrints.GetFilteredFingerPrintsList(dtFingers, device.DeviceType, idVisitor);

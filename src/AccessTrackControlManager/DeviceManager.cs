@@ -103,7 +103,7 @@ namespace AccessTrackControlManager
             device.RefreshData();
 
             Devices devices = new Devices();
-            if (!devices.IsUserAlreadyInDevice(device.IdDevice, idEmployee))
+            if (result && !devices.IsUserAlreadyInDevice(device.IdDevice, idEmployee))
                 devices.AddUserToDevice(idEmployee, device.IdDevice);
 
             if (result)
@@ -142,11 +142,11 @@ namespace AccessTrackControlManager
                 {
                     //Off Line Devices
                     tmpDevConn.StopRealTimeReads();
-                    dt = tmpDevConn.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
 
                     //Verify if the moviment is already imported.
                     try
                     {
+                        dt = tmpDevConn.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
                         Moviments m = new Moviments();
                         DateTime lastMovDevice = new DateTime(2000, 1, 1);
                         DataTable dtT = m.GetMovimentsFromDevice(tmpDevConn.IdDevice, false); //Get the imported moviments
@@ -171,6 +171,7 @@ namespace AccessTrackControlManager
 
                         string querySql = "SET DATEFORMAT ymd ";
                         int count = 0;
+                        bool batchesImported = true;
                         foreach (DataRow row in mvs)
                         {
                             if (Convert.ToDateTime(row["dwDate"]) > lastMovDevice)
@@ -191,14 +192,14 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                                 count = count + 1;
                                 if (count == 100)
                                 {
-                                    m.ExecuteQueries(querySql);
+                                    batchesImported &= m.ExecuteQueries(querySql) >= 0;
                                     querySql = "SET DATEFORMAT ymd ";
                                     count = 0;
                                 }
                             }
                         }
 
-                        if (m.ExecuteQueries(querySql) >= 0)
+                        if (m.ExecuteQueries(querySql) >= 0 && batchesImported)
                         {
                             if (tmpDevConn.DeleteMovimentsAfterImport)
                             {
@@ -408,6 +409,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
         }
         public bool DeleteUsers(String deviceID, int number)
         {
+            bool ret = false;
             if (!_deviceList.ContainsKey(deviceID)) return false;
             DeviceConnection tmpDevConn = (DeviceConnection)_deviceList[deviceID];
             if (tmpDevConn.Connected)
@@ -418,6 +420,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                 {
                     if (tmpDevConn.DeleteEnrollData(number, 12))
                     {
+                        ret = true;
                         Visitors v=new Visitors();
                         Devices d = new Devices();
                         bool isV = v.IsVisitor(number);
@@ -455,7 +458,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                     _acTrack.AccessLogger.Error("error DeleteUsers: " + e.Message, e);
                 }
                 tmpDevConn.EnableDevice(true);
-                return true;
+                return ret;
             }
             return false;
         }
@@ -565,7 +568,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                 {
                     _acTrack.AccessLogger.Error("error SetSystemInfo: " + e.Message, e);
                 }
-                return true;
+                return false;
             }
             return false;
         }

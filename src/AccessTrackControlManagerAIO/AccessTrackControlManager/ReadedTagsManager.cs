@@ -67,7 +67,7 @@ namespace AccessTrackControlManager
 
             try
             {
-                tagReadingStandBy = Convert.ToInt32(ConfigurationManager.AppSettings["tagReadingStandBy"]);
+                tagReadingStandBy = Convert.ToInt32(ConfigurationManager.AppSettings["tagReadingStandBy"] ?? tagReadingStandBy.ToString());
             }
             catch
             {

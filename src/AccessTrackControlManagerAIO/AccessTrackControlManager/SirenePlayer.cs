@@ -147,7 +147,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["useActivateRelaySirene"]);
+                return Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["useActivateRelaySirene"] ?? "true");
             }
             catch (Exception ex)
             {
@@ -167,7 +167,7 @@ namespace AccessTrackControlManager
             int res = 4;
             try
             {
-                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["sireneRelay"]);
+                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["sireneRelay"] ?? res.ToString());
             }
             catch
             {
@@ -182,7 +182,7 @@ namespace AccessTrackControlManager
             int res = 30;
             try
             {
-                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["sireneActiveTime"]);
+                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["sireneActiveTime"] ?? res.ToString());
             }
             catch
             {
@@ -198,7 +198,7 @@ namespace AccessTrackControlManager
             int res = 3;
             try
             {
-                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["cancelaCloseRelay"]);
+                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["cancelaCloseRelay"] ?? res.ToString());
             }
             catch
             {
@@ -213,7 +213,7 @@ namespace AccessTrackControlManager
             int res = 10;
             try
             {
-                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["cancelaCloseTime"]);
+                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["cancelaCloseTime"] ?? res.ToString());
             }
             catch
             {
@@ -228,7 +228,7 @@ namespace AccessTrackControlManager
             int res = 1500;
             try
             {
-                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["waitOpenTime"]);
+                res = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["waitOpenTime"] ?? res.ToString());
             }
             catch
             {
@@ -243,7 +243,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["timeStopPlaying"]);
+                return Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["timeStopPlaying"] ?? "3500");
             }
             catch
             {
@@ -256,7 +256,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["timeOutPlaying"]);
+                return Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["timeOutPlaying"] ?? "30000");
             }
             catch
             {

@@ -112,7 +112,7 @@ namespace AccessTrackControlManager
                                                 string Pin = registers[0];
                                                 string AuthorizeTimezoneId = registers[1];
                                                 string AuthorizeDoorId = registers[2];
-                                                if (!userNumbers.Contains(Pin))
+                                                if (!(";" + userNumbers).Contains(";" + Pin + ";"))
                                                 {
                                                     string strData = string.Format("Pin={0}\tAuthorizeTimezoneId={1}\tAuthorizeDoorId={2}\r\n", Pin, AuthorizeTimezoneId, AuthorizeDoorId);
 
