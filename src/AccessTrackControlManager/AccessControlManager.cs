@@ -316,15 +316,15 @@ namespace AccessTrackControlManager
                                     bool enableCard = Convert.ToBoolean(dtEmployees.Rows[i]["card"]);
                                     bool enablePrint = Convert.ToBoolean(dtEmployees.Rows[i]["fingerPrint"]);
                                     bool enableFace = false;
-                                    bool enablePalm = false;
+                                    bool hasAccess = false;
                                     int privilege = Convert.ToInt32(dtEmployees.Rows[i]["privilege"]);
-                                    int timezoneid = 0;
+                                    int doorsInBio = 0;
                                     DataTable dtSchedules = schedules.GetAllEmployeeAccessSchedulesFromEmployeePeriode(idEmployee, new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, 0, 0, 0), new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, 23, 59, 59));
                                     if (dtSchedules != null && dtSchedules.Rows.Count > 0)
                                     {
-                                        enablePalm = true;
+                                        hasAccess = true;
                                     }
-                                    _deviceManager.SetUserDevice(device_id, number, enablePass, enableCard, enablePrint, enableFace, enablePalm, privilege, timezoneid);
+                                    _deviceManager.SetUserDevice(device_id, number, enablePass, enableCard, enablePrint, enableFace, hasAccess, privilege, doorsInBio);
                                 }
                             }
                             #endregion

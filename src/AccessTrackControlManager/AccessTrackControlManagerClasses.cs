@@ -89,13 +89,13 @@ namespace AccessTrackControlManager
             if ((PathWriteLog != "") && (PathWriteLog != null))
             {
                 FileStream fs = new FileStream(PathWriteLog, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter m_streamWriter = new StreamWriter(fs);
-                m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                StreamWriter streamWriter = new StreamWriter(fs);
+                streamWriter.BaseStream.Seek(0, SeekOrigin.End);
 
                 // Write to the file using StreamWriter class 
-                m_streamWriter.WriteLine(contents);
-                m_streamWriter.Flush();
-                m_streamWriter.Close();
+                streamWriter.WriteLine(contents);
+                streamWriter.Flush();
+                streamWriter.Close();
             }
         }
 

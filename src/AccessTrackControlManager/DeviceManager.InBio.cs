@@ -102,8 +102,8 @@ namespace AccessTrackControlManager
                                         if (device.DeviceType == DeviceConnections.DeviceConnection.DevicesType.InBio && device.Connected)
                                         {
                                             device.InbioData(0, "userauthorize", "*", "", "", ref data);
-                                            string[] devicesUSers = data.Split('\r');
-                                            foreach (string userData in devicesUSers)
+                                            string[] deviceUsers = data.Split('\r');
+                                            foreach (string userData in deviceUsers)
                                             {
                                                 if (userData.Contains("Pin") || userData.Contains("\0"))
                                                     continue;

@@ -11,7 +11,7 @@ namespace AccessTrackControlManager
 {
 	public partial class DeviceManager
 	{
-		#region Oficial code
+		#region Moviments, connection and time zones
 		private void RegisterVisitorMoviment(Visitors objVisitor, DateTime date
 																				, Int32 enrollNumber, string idDevice
 																				, AccessLogic.AccessDevices.Doors accessDoor, Int32 verifyMethod

@@ -60,7 +60,7 @@ namespace AccessTrackControlManager
 
                 var cardRequisition = new CardRequisition();
                 uint cardNumber = 0;
-                int exp = 0;
+                int cardCustomID = 0;
                 var idCardRequisition = dtVisitor.Rows[0]["idVisitorCardRequisition"].ToString();
                 if (idCardRequisition != "")
                 {
@@ -150,11 +150,11 @@ namespace AccessTrackControlManager
                 {
                     Faces faceLogic = new Faces();
 
-                    ArrayList listOFSaces = faceLogic.BuildFaceList(enrollNumber.ToString(), dtFaces, Devices.DeviceType.VFM200);
+                    ArrayList faceList = faceLogic.BuildFaceList(enrollNumber.ToString(), dtFaces, Devices.DeviceType.VFM200);
 
-                    if (listOFSaces.Count> 0)
+                    if (faceList.Count> 0)
                     {
-                        device.SetFace(device.MachineNumber, enrollNumber, 50, ((Faces)listOFSaces[0]).TemplateStr, ((Faces)listOFSaces[0]).TemplateStr.Length);
+                        device.SetFace(device.MachineNumber, enrollNumber, 50, ((Faces)faceList[0]).TemplateStr, ((Faces)faceList[0]).TemplateStr.Length);
                     }
                 }
 
@@ -171,7 +171,7 @@ namespace AccessTrackControlManager
                         device.DeviceType == DeviceConnection.DevicesType.VBnW_20 ||
                         device.DeviceType == DeviceConnection.DevicesType.VBIO20)
                 {
-                    int accessSec = 768;
+                    int templateLength = 768;
 
                     int accessTimeZone = -1;
                     try
@@ -205,10 +205,10 @@ namespace AccessTrackControlManager
                         else // procura pelos grupos do usuário
                         {
                             var group = new Groups();
-                            var dtUnit = group.GetAllGroupsFromOneVisitor(idVisitor);
-                            if (dtUnit != null && dtUnit.Rows.Count > 0)
+                            var dtGroups = group.GetAllGroupsFromOneVisitor(idVisitor);
+                            if (dtGroups != null && dtGroups.Rows.Count > 0)
                             {
-                                var idGroup = dtUnit.Rows[0]["idGroups"].ToString();
+                                var idGroup = dtGroups.Rows[0]["idGroups"].ToString();
                                 dt = schedule.GetTimeZonesGroupsSchedulesDate(idGroup, deviceID, DateTime.Now);
                                 if (dt != null && dt.Rows.Count > 0)
                                 {
@@ -228,7 +228,7 @@ namespace AccessTrackControlManager
 
 
                     if (fcp)
-                        result = device.SetCompleteUserInfo(enrollNumber, name, accessTimeZone, hasAccess, previlege, cardNumber, fingers.Count, FingerprintsToBytes(fingers, accessSec), exp, duressTimeZone, new byte[0]);
+                        result = device.SetCompleteUserInfo(enrollNumber, name, accessTimeZone, hasAccess, previlege, cardNumber, fingers.Count, FingerprintsToBytes(fingers, templateLength), cardCustomID, duressTimeZone, new byte[0]);
                 }
 
 

@@ -307,26 +307,26 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
 
             foreach (DataRow row in dt.Rows)
             {
-                int idde = Convert.ToInt32(row["dwEnrollNumber"]);
+                int enrollNumber = Convert.ToInt32(row["dwEnrollNumber"]);
 
                 //Search The employee in DB
-                DataTable dtt = emp.GetEmployeeFromNumber(idde, false);
+                DataTable dtEmployee = emp.GetEmployeeFromNumber(enrollNumber, false);
 
-                if (dtt != null && dtt.Rows.Count > 0)
+                if (dtEmployee != null && dtEmployee.Rows.Count > 0)
                 {
-                    string idemp = dtt.Rows[0]["idEmployees"].ToString();
+                    string idEmployee = dtEmployee.Rows[0]["idEmployees"].ToString();
                     string employeeTimezone = finalTimezone;
 
                     if (employeeTimezone == "0" || employeeTimezone == "-1")
                     {
                         //get employee TimeZone, instead
-                        DataTable timezones = emp.DB_GetEmployeeTimeZone(idemp);
+                        DataTable timezones = emp.DB_GetEmployeeTimeZone(idEmployee);
 
                         if (timezones != null && timezones.Rows.Count > 0)
                         {
                             if (timezones.Rows[0]["idTimezones"] == null || timezones.Rows[0]["idTimezones"].ToString().Equals(""))
                             {
-                                employeeTimezone = dtt.Rows[0]["idEmployees"].ToString();
+                                employeeTimezone = dtEmployee.Rows[0]["idEmployees"].ToString();
                             }
                             else
                             {
@@ -336,7 +336,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                     }
 
                     //Set Sets the ACCESS TZ (also sets USERAUTHORIZE if ACCESS_TZ is the same as USERAUTHORIZE
-                    ok = ok && SetUserScheduleInDevice(employeeTimezone, idemp, deviceID);
+                    ok = ok && SetUserScheduleInDevice(employeeTimezone, idEmployee, deviceID);
                 }
             }
 
