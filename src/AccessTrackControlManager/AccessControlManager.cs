@@ -49,9 +49,7 @@ namespace AccessTrackControlManager
                 }
                 if (_acTrack.Param.IsAntiPassbackReset)
                 {
-                    DateTime timeToReset = DateTime.Now;
-                    string time = _acTrack.Param.AntiPassbackTime;
-                    timeToReset = Convert.ToDateTime(time);
+                    DateTime timeToReset = Convert.ToDateTime(_acTrack.Param.AntiPassbackTime);
                     if (DateTime.Now.Hour == timeToReset.Hour && DateTime.Now.Minute == timeToReset.Minute)
                     {
                         _deviceManager.ResetAntiPassBack();
@@ -133,7 +131,7 @@ namespace AccessTrackControlManager
                         DeviceConnection dc = (DeviceConnection)_deviceManager.DeviceList[deviceKey];
                         if (dc.Enable)
                         {
-                            bool result = _deviceManager.DeleteUsers(deviceKey, Convert.ToInt32(emplNumber));
+                            bool result = _deviceManager.DeleteUsers(deviceKey, emplNumber);
                             _acTrack.AccessLogger.Debug(string.Format("Result of delete number {0} From device {1}: {2}", emplNumber, dc.Name, result));
                         }
                     }
@@ -153,7 +151,7 @@ namespace AccessTrackControlManager
                         DeviceConnection dc = (DeviceConnection)_deviceManager.DeviceList[deviceKey];
                         if (dc.Enable)
                         {
-                            bool result = _deviceManager.SetUserDevice(deviceKey, Convert.ToInt32(emplNumber), true, true, true, false, true, 0, 15);
+                            bool result = _deviceManager.SetUserDevice(deviceKey, emplNumber, true, true, true, false, true, 0, 15);
                             _acTrack.AccessLogger.Debug(string.Format("Result of reactivate number {0} From device {1}: {2}", emplNumber, dc.Name, result));
                         }
                     }

@@ -293,11 +293,7 @@ namespace AccessTrackControlManager
 					result = device.SetTZInfo(time_zone.NumberTimeZones, schedules);
 				
 					//Change in data base the last TimeZone associate with device
-					if (!result)
-					{
-						result = false;
-					}
-					else
+					if (result)
 					{
 						AccessLogic.AccessDevices.Devices dev = new AccessLogic.AccessDevices.Devices();
 						dev.AssociateDeviceTimeZone(device.IdDevice, time_zone.IdTimeZones);
@@ -367,7 +363,7 @@ namespace AccessTrackControlManager
 							int userid = Convert.ToInt32(dtEmployee.Rows[0]["number"]);
 							string name = dtEmployee.Rows[0]["name"].ToString();
 							string password = dtEmployee.Rows[0]["password"].ToString();
-							Int32 privilage = Convert.ToInt32(0);
+							Int32 privilage = 0;
 							UInt32 cardNumber = 0;
 							Int32 cardCustomID = 0;
 
@@ -391,8 +387,7 @@ namespace AccessTrackControlManager
 								DataTable dtCard = card.GetEmployeeRFID_Card(idEmployee);
 								if (dtCard != null && dtCard.Rows.Count>0)
 								{
-									bool HasActivecard = this.HasEmployeeActiveCard(dtCard);
-									if (HasActivecard)
+									if (HasEmployeeActiveCard(dtCard))
 									{
 										cardNumber = Convert.ToUInt32(dtCard.Rows[0]["number"]);
 										cardCustomID = Convert.ToInt32(dtCard.Rows[0]["customID"]);
@@ -514,7 +509,7 @@ namespace AccessTrackControlManager
 							int userid = Convert.ToInt32(dtEmployee.Rows[0]["number"]);
 							string name = dtEmployee.Rows[0]["name"].ToString();
 							string password = dtEmployee.Rows[0]["password"].ToString();
-							Int32 privilage = Convert.ToInt32(0);
+							Int32 privilage = 0;
 							UInt32 cardNumber = 0;
 							Int32 cardCustomID = 0;
 
@@ -539,8 +534,7 @@ namespace AccessTrackControlManager
 								DataTable dtCard = card.GetEmployeeRFID_Card(idEmployee);
 								if (dtCard != null && dtCard.Rows.Count>0)
 								{
-									bool HasActivecard = this.HasEmployeeActiveCard(dtCard);
-									if (HasActivecard)
+									if (HasEmployeeActiveCard(dtCard))
 									{
 										cardNumber = Convert.ToUInt32(dtCard.Rows[0]["number"]);
 										cardCustomID = Convert.ToInt32(dtCard.Rows[0]["customID"]);

@@ -65,8 +65,7 @@ namespace AccessTrackControlManager
                 if (idCardRequisition != "")
                 {
                     Guid g;
-                    bool check = Guid.TryParse(idCardRequisition, out g);
-                    if (check)
+                    if (Guid.TryParse(idCardRequisition, out g))
                     {
                         DataTable dt = cardRequisition.GetVisitorCardRequisition(idCardRequisition);
                         if (dt != null && dt.Rows.Count > 0 && hasCard)
@@ -84,20 +83,19 @@ namespace AccessTrackControlManager
                     dtFingers = new DataTable();
                 }
 
-                var faces = new Faces();
                 var dtFaces = new DataTable();
 
                 
                 bool result = false;
 
-                bool connect = device.RefreshData();;
+                device.RefreshData();
 
                  _acTrack.AccessLogger.Debug("send visitor: " + enrollNumber);
                  result = device.SetUserInfo(enrollNumber, name, password.ToString(), 0, hasAccess, cardNumber.ToString(), hasAccess, "");
 
                  _acTrack.AccessLogger.Debug("sucessSetingUserInfo " + result);
 
-                 connect = device.RefreshData();
+                 device.RefreshData();
 
                 var devices1 = new Devices();
                 if (result && !devices1.IsVisitorAlreadyInDevice(device.IdDevice, idVisitor))
@@ -173,11 +171,6 @@ namespace AccessTrackControlManager
                 {
                     int templateLength = 768;
 
-                    int accessTimeZone = -1;
-                    try
-                    { accessTimeZone = Convert.ToInt32(password); }
-                    catch 
-                    { }
                     int duressTimeZone = 255;
 
 
@@ -228,7 +221,7 @@ namespace AccessTrackControlManager
 
 
                     if (fcp)
-                        result = device.SetCompleteUserInfo(enrollNumber, name, accessTimeZone, hasAccess, previlege, cardNumber, fingers.Count, FingerprintsToBytes(fingers, templateLength), cardCustomID, duressTimeZone, new byte[0]);
+                        result = device.SetCompleteUserInfo(enrollNumber, name, password, hasAccess, previlege, cardNumber, fingers.Count, FingerprintsToBytes(fingers, templateLength), cardCustomID, duressTimeZone, new byte[0]);
                 }
 
 

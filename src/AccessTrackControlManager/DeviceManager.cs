@@ -423,8 +423,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                         ret = true;
                         Visitors v=new Visitors();
                         Devices d = new Devices();
-                        bool isV = v.IsVisitor(number);
-                        if (isV)
+                        if (v.IsVisitor(number))
                         {
                             string idv = v.GetIdVisitor(number);
                             if (idv != "-1")
