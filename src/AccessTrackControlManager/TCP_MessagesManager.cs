@@ -145,10 +145,10 @@ namespace AccessTrackControlManager
 
         string ProcessRequest(string request)
         {
-            string[] a = request.Split(';');
+            string[] args = request.Split(';');
             try
             {
-                switch (a[0])
+                switch (args[0])
                 {
                     #region AccessControlManager
                     case "ReconnectTCPServer": _owner.ReconnectTCPServer(); return "OK";
@@ -161,61 +161,61 @@ namespace AccessTrackControlManager
                     case "SyncPOSUsers": _owner.SyncPOSUsers(); return "OK";
                     case "CleanDailyVisitorsTickets": _owner.CleanDailyVisitorsTickets(); return "OK";
                     case "CheckAccessZoneCapacity":
-                        if (a.Length == 1) _owner.CheckAccessZoneCapacity();
-                        else _deviceManager.CheckAccessZoneCapacity(a[1], a[2]);
+                        if (args.Length == 1) _owner.CheckAccessZoneCapacity();
+                        else _deviceManager.CheckAccessZoneCapacity(args[1], args[2]);
                         return "OK";
                     #endregion
 
                     #region DeviceManager
-                    case "AddInbioMultiCard": return _deviceManager.AddInbioMultiCard(a[1], a[2], a[3], a[4], a[5], a[6], a[7], a[8]).ToString();
-                    case "DeleteInbioMultiCard": return _deviceManager.DeleteInbioMultiCard(a[1], a[2]).ToString();
+                    case "AddInbioMultiCard": return _deviceManager.AddInbioMultiCard(args[1], args[2], args[3], args[4], args[5], args[6], args[7], args[8]).ToString();
+                    case "DeleteInbioMultiCard": return _deviceManager.DeleteInbioMultiCard(args[1], args[2]).ToString();
                     case "DisconnectAllDevices": _deviceManager.DisconnectAllDevices(); return "OK";
-                    case "ConnectDevice": _deviceManager.ConnectDevice(a[1]); return "OK";
-                    case "DisconnectDevice": _deviceManager.DisconnectDevice(a[1]); return "OK";
+                    case "ConnectDevice": _deviceManager.ConnectDevice(args[1]); return "OK";
+                    case "DisconnectDevice": _deviceManager.DisconnectDevice(args[1]); return "OK";
                     case "SetAccessTime":
-                        _deviceManager.SetAccessTime(a[1], ToDate(a[2]), ToDate(a[3]), ToDate(a[4]), ToDate(a[5]), ToDate(a[6]), ToDate(a[7]));
+                        _deviceManager.SetAccessTime(args[1], ToDate(args[2]), ToDate(args[3]), ToDate(args[4]), ToDate(args[5]), ToDate(args[6]), ToDate(args[7]));
                         return "OK";
-                    case "SetDeviceTime": return _deviceManager.SetDeviceTime(a[1]).ToString();
-                    case "DelLog": return _deviceManager.DelLog(a[1]).ToString();
-                    case "SetSchedule": return _deviceManager.SetSchedule(a[1], a[2]).ToString();
-                    case "SetUserSchedule": return string.Join(",", _deviceManager.SetUserSchedule(a[1], a[2]));
-                    case "GrantAccessDevice": _deviceManager.GrantAccessDevice(a[1], Convert.ToInt32(a[2])); return "OK";
-                    case "GetMovimentsOffLineDevice": return ToText(_deviceManager.GetMovimentsOffLineDevice(a[1]));
-                    case "GetUsersOnDevice": return ToText(_deviceManager.GetUsersOnDevice(a[1], Convert.ToInt32(a[2])));
-                    case "ChangeDeviceTimezone": return _deviceManager.ChangeDeviceTimezone(a[1], a[2]).ToString();
-                    case "ChangeInbioDeviceParameters": return _deviceManager.ChangeInbioDeviceParameters(a[1], a[2]).ToString();
-                    case "AddInbioDeviceEvents": return _deviceManager.AddInbioDeviceEvents(a[1], a[2]).ToString();
-                    case "DeleteInbioDeviceEvents": return _deviceManager.DeleteInbioDeviceEvents(a[1], a[2]).ToString();
-                    case "DeleteAdmin": return _deviceManager.DeleteAdmin(a[1]).ToString();
-                    case "DeleteUsers": return _deviceManager.DeleteUsers(a[1], Convert.ToInt32(a[2])).ToString();
+                    case "SetDeviceTime": return _deviceManager.SetDeviceTime(args[1]).ToString();
+                    case "DelLog": return _deviceManager.DelLog(args[1]).ToString();
+                    case "SetSchedule": return _deviceManager.SetSchedule(args[1], args[2]).ToString();
+                    case "SetUserSchedule": return string.Join(",", _deviceManager.SetUserSchedule(args[1], args[2]));
+                    case "GrantAccessDevice": _deviceManager.GrantAccessDevice(args[1], Convert.ToInt32(args[2])); return "OK";
+                    case "GetMovimentsOffLineDevice": return ToText(_deviceManager.GetMovimentsOffLineDevice(args[1]));
+                    case "GetUsersOnDevice": return ToText(_deviceManager.GetUsersOnDevice(args[1], Convert.ToInt32(args[2])));
+                    case "ChangeDeviceTimezone": return _deviceManager.ChangeDeviceTimezone(args[1], args[2]).ToString();
+                    case "ChangeInbioDeviceParameters": return _deviceManager.ChangeInbioDeviceParameters(args[1], args[2]).ToString();
+                    case "AddInbioDeviceEvents": return _deviceManager.AddInbioDeviceEvents(args[1], args[2]).ToString();
+                    case "DeleteInbioDeviceEvents": return _deviceManager.DeleteInbioDeviceEvents(args[1], args[2]).ToString();
+                    case "DeleteAdmin": return _deviceManager.DeleteAdmin(args[1]).ToString();
+                    case "DeleteUsers": return _deviceManager.DeleteUsers(args[1], Convert.ToInt32(args[2])).ToString();
                     case "StartEnroll":
-                        byte[] template = _deviceManager.StartEnroll(a[1]);
+                        byte[] template = _deviceManager.StartEnroll(args[1]);
                         return template == null ? "" : Convert.ToBase64String(template);
-                    case "ReadCard": return _deviceManager.ReadCard(a[1]) ?? "";
-                    case "ReadSystemInfo": return _deviceManager.ReadSystemInfo(a[1]);
-                    case "ReadConfig": return _deviceManager.ReadConfig(a[1]);
-                    case "SetSystemInfo": return _deviceManager.SetSystemInfo(a[1], string.Join(";", a.Skip(2))).ToString();
-                    case "IsDeviceConnected": return _deviceManager.IsDeviceConnected(a[1]).ToString();
+                    case "ReadCard": return _deviceManager.ReadCard(args[1]) ?? "";
+                    case "ReadSystemInfo": return _deviceManager.ReadSystemInfo(args[1]);
+                    case "ReadConfig": return _deviceManager.ReadConfig(args[1]);
+                    case "SetSystemInfo": return _deviceManager.SetSystemInfo(args[1], string.Join(";", args.Skip(2))).ToString();
+                    case "IsDeviceConnected": return _deviceManager.IsDeviceConnected(args[1]).ToString();
                     case "ResetAntiPassBack": return _deviceManager.ResetAntiPassBack().ToString();
                     case "importerInBioSchedule": _deviceManager.importerInBioSchedule(); return "OK";
                     case "SetUserDevice":
-                        return _deviceManager.SetUserDevice(a[1], Convert.ToInt32(a[2]), Convert.ToBoolean(a[3]), Convert.ToBoolean(a[4]), Convert.ToBoolean(a[5]),
-                            Convert.ToBoolean(a[6]), Convert.ToBoolean(a[7]), Convert.ToInt32(a[8]), Convert.ToInt32(a[9])).ToString();
+                        return _deviceManager.SetUserDevice(args[1], Convert.ToInt32(args[2]), Convert.ToBoolean(args[3]), Convert.ToBoolean(args[4]), Convert.ToBoolean(args[5]),
+                            Convert.ToBoolean(args[6]), Convert.ToBoolean(args[7]), Convert.ToInt32(args[8]), Convert.ToInt32(args[9])).ToString();
                     case "SetVisitorDevice":
-                        return _deviceManager.SetVisitorDevice(a[1], Convert.ToInt32(a[2]), Convert.ToBoolean(a[3]), Convert.ToBoolean(a[4]), Convert.ToBoolean(a[5]),
-                            Convert.ToBoolean(a[6]), Convert.ToBoolean(a[7]), Convert.ToInt32(a[8]), Convert.ToInt32(a[9])).ToString();
+                        return _deviceManager.SetVisitorDevice(args[1], Convert.ToInt32(args[2]), Convert.ToBoolean(args[3]), Convert.ToBoolean(args[4]), Convert.ToBoolean(args[5]),
+                            Convert.ToBoolean(args[6]), Convert.ToBoolean(args[7]), Convert.ToInt32(args[8]), Convert.ToInt32(args[9])).ToString();
                     #endregion
 
-                    default: return "ERROR unknown request " + a[0];
+                    default: return "ERROR unknown request " + args[0];
                 }
             }
             catch (IndexOutOfRangeException ex) when (ex.TargetSite.Name == nameof(ProcessRequest))
             {
-                return "ERROR missing arguments for " + a[0];
+                return "ERROR missing arguments for " + args[0];
             }
             catch (Exception ex)
             {
-                return "ERROR " + a[0] + ": " + ex.Message;
+                return "ERROR " + args[0] + ": " + ex.Message;
             }
         }
 
