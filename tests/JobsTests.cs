@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using AccessTrackControlManager;
 using Xunit;
 
@@ -376,6 +377,11 @@ INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovime
             Thread.Sleep(1500);
             Assert.True(Device("inbio").PresentCard("T1"));
 
+            // tags added from several threads while the timer releases others all leave in turn
+            Parallel.For(0, 4000, i => { Device("inbio").PresentCard("P" + i); tags.AddTagToRemove("P" + i); });
+            Thread.Sleep(1500);
+            Assert.True(Enumerable.Range(0, 4000).All(i => Device("inbio").PresentCard("P" + i)));
+
             Assert.False((bool)WithoutSettings(HoldsTheTagForTheDefaultStandBy, "tagReadingStandBy"));
         }
 
@@ -423,6 +429,11 @@ INSERT INTO EmployeeMoviments (idEmployees, date, movType, idDevices, doorMovime
             LogFile.AddToFile("first");
             LogFile.AddToFile("second");
             Assert.Equal(new[] { "first", "second" }, File.ReadAllLines(LogFile.PathWriteLog));
+
+            // a write that fails (a full or unseekable file) leaves the file free for the next one
+            LogFile.PathWriteLog = "/dev/full";
+            Assert.ThrowsAny<Exception>(() => LogFile.AddToFile("lost"));
+            new FileStream(LogFile.PathWriteLog, FileMode.Open, FileAccess.Write, FileShare.None).Dispose();
         }
     }
 }

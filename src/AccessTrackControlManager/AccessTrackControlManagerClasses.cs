@@ -88,14 +88,15 @@ namespace AccessTrackControlManager
         {
             if ((PathWriteLog != "") && (PathWriteLog != null))
             {
-                FileStream fs = new FileStream(PathWriteLog, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter streamWriter = new StreamWriter(fs);
-                streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                using (FileStream fs = new FileStream(PathWriteLog, FileMode.OpenOrCreate, FileAccess.Write))
+                using (StreamWriter streamWriter = new StreamWriter(fs))
+                {
+                    streamWriter.BaseStream.Seek(0, SeekOrigin.End);
 
-                // Write to the file using StreamWriter class 
-                streamWriter.WriteLine(contents);
-                streamWriter.Flush();
-                streamWriter.Close();
+                    // Write to the file using StreamWriter class 
+                    streamWriter.WriteLine(contents);
+                    streamWriter.Flush();
+                }
             }
         }
 

@@ -336,7 +336,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                     }
 
                     //Set Sets the ACCESS TZ (also sets USERAUTHORIZE if ACCESS_TZ is the same as USERAUTHORIZE
-                    ok = ok && SetUserScheduleInDevice(employeeTimezone, idEmployee, deviceID);
+                    ok = SetUserScheduleInDevice(employeeTimezone, idEmployee, deviceID) && ok;
                 }
             }
 

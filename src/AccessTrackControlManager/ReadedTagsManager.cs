@@ -6,6 +6,7 @@ using AccessLogic;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.Configuration;
+using System.Runtime.CompilerServices;
 
 namespace AccessTrackControlManager
 {
@@ -61,6 +62,8 @@ namespace AccessTrackControlManager
 
         #region Methods
 
+        //The reader thread adds tags while the timer removes them: one at a time
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddTagToRemove(string IdTag)
         {
             int tagReadingStandBy = 90;
@@ -90,6 +93,7 @@ namespace AccessTrackControlManager
 
         #endregion
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void _releaseTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             //If no tags, exit , nothing to do!
